@@ -72,7 +72,7 @@ namespace Office365LoginCommand
 
             using (var client = new HttpClient())
             {
-                var msg = new HttpRequestMessage(HttpMethod.Post, $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/token");
+                var msg = new HttpRequestMessage(HttpMethod.Post, $"{Environment.GetEnvironmentVariable("OFFICE365_LOGIN_URL") ?? "https://login.microsoftonline.com"}/{tenantId}/oauth2/v2.0/token");
                 msg.Content = content;
                 var result = await client.SendAsync(msg);
 
@@ -91,7 +91,7 @@ namespace Office365LoginCommand
                 redirectUrl += dataContext.Context.Request.QueryString.Value;
             }
             redirectUrl = HttpUtility.UrlEncode(redirectUrl);
-            return $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/authorize?client_id={clientId}&response_type=code" +
+            return $"{Environment.GetEnvironmentVariable("OFFICE365_LOGIN_URL") ?? "https://login.microsoftonline.com"}/{tenantId}/oauth2/v2.0/authorize?client_id={clientId}&response_type=code" +
                 $"&redirect_uri={redirectUrl}&response_mode=query&state={state}&scope=User.Read";
         }
 
