@@ -16,7 +16,6 @@ namespace Office365SignInStandIn
         private class Grant
         {
             public JsonNode Profile;
-            public string ClientId;
             public string RedirectUri;
         }
 
@@ -37,6 +36,13 @@ namespace Office365SignInStandIn
 
             var app = WebApplication.CreateBuilder(args).Build();
 
+            IResult UnknownApp(string tenant, string clientIdValue)
+            {
+                return tenant == tenantId && clientIdValue == clientId
+                    ? null
+                    : Results.Content("<html><body>Unknown tenant or application.</body></html>", "text/html", null, 400);
+            }
+
             IResult SignInForm(string clientIdValue, string redirectUri, string state, string message)
             {
                 var e = (Func<string, string>)WebUtility.HtmlEncode;
@@ -50,19 +56,16 @@ namespace Office365SignInStandIn
 
             app.MapGet("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) =>
             {
-                if (tenant != tenantId || request.Query["client_id"] != clientId)
-                {
-                    return Results.Content("<html><body>Unknown tenant or application.</body></html>", "text/html", null, 400);
-                }
-                return SignInForm(clientId, request.Query["redirect_uri"], request.Query["state"], "");
+                return UnknownApp(tenant, request.Query["client_id"]) ?? SignInForm(clientId, request.Query["redirect_uri"], request.Query["state"], "");
             });
 
             app.MapPost("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) =>
             {
                 var form = request.Form;
-                if (tenant != tenantId || form["client_id"] != clientId)
+                var unknownApp = UnknownApp(tenant, form["client_id"]);
+                if (unknownApp != null)
                 {
-                    return Results.Content("<html><body>Unknown tenant or application.</body></html>", "text/html", null, 400);
+                    return unknownApp;
                 }
                 var account = accounts.FirstOrDefault(a => (string)a["Profile"]["userPrincipalName"] == form["account"] && (string)a["Password"] == form["password"]);
                 if (account == null)
@@ -70,8 +73,8 @@ namespace Office365SignInStandIn
                     return SignInForm(clientId, form["redirect_uri"], form["state"], "Wrong account or password.");
                 }
                 var code = Guid.NewGuid().ToString("N");
-                codes[code] = new Grant { Profile = account["Profile"], ClientId = clientId, RedirectUri = form["redirect_uri"] };
                 string redirectUri = form["redirect_uri"];
+                codes[code] = new Grant { Profile = account["Profile"], RedirectUri = redirectUri };
                 return Results.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(form["state"]));
             });
 
@@ -86,7 +89,7 @@ namespace Office365SignInStandIn
                 {
                     return Results.Json(new { error = "invalid_client", error_description = "Unknown client or wrong client secret." }, statusCode: 400);
                 }
-                if (!codes.TryRemove(form["code"].ToString(), out var grant) || grant.ClientId != form["client_id"] || grant.RedirectUri != form["redirect_uri"])
+                if (!codes.TryRemove(form["code"].ToString(), out var grant) || grant.RedirectUri != form["redirect_uri"])
                 {
                     return Results.Json(new { error = "invalid_grant", error_description = "The code is unknown, spent or issued for another request." }, statusCode: 400);
                 }
