@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
-using System.Web;
 
 namespace Office365LoginCommand
 {
@@ -200,7 +199,7 @@ namespace Office365LoginCommand
                     Command = this
                 });
 
-                dataContext.Context.Response.Redirect(dataContext.AppBaseUrl + HttpUtility.UrlEncode(RelativeUserPageName) + "?Office365UserToken=" + identity);
+                dataContext.Context.Response.Redirect(dataContext.AppBaseUrl + System.Uri.EscapeDataString(RelativeUserPageName) + "?Office365UserToken=" + identity);
 
                 return new ExecuteResult()
                 {
