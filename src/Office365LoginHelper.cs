@@ -148,7 +148,7 @@ namespace Office365LoginCommand
             {
                 var str = reader.ReadToEnd();
 
-                return (T)JsonConvert.DeserializeObject<T>(str);
+                return JsonConvert.DeserializeObject<T>(str);
             }
         }
 
