@@ -179,7 +179,7 @@ namespace Office365LoginCommand
             }
             else
             {
-                var userName = FindUserByUnionId(dataContext, userInfoResult.id);
+                var userName = FindUserByOffice365Id(dataContext, userInfoResult.id);
                 if (userName != null)
                 {
                     await dataContext.UserInfos.LoginAsync(dataContext.Context, userName, true);
@@ -209,9 +209,9 @@ namespace Office365LoginCommand
             }
         }
 
-        private string FindUserByUnionId(IServerCommandExecuteContext dataContext, string unionid)
+        private string FindUserByOffice365Id(IServerCommandExecuteContext dataContext, string office365Id)
         {
-            return dataContext.UserInfos.GetUserNameByExtendedProperty(IdColumn, unionid);
+            return dataContext.UserInfos.GetUserNameByExtendedProperty(IdColumn, office365Id);
         }
 
         private async Task CreateOrUpdateUserAsync(IUserInfos userInfos, UserInfoResult userInfoResult)
