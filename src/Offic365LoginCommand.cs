@@ -218,19 +218,19 @@ namespace Office365LoginCommand
         {
             var extendedProperties = CreateExtendedProperties(userInfoResult);
 
-            var exsitUser = userInfos.GetUserInfo(userInfoResult.id);
-            if (exsitUser == null)
+            var existingUser = userInfos.GetUserInfo(userInfoResult.id);
+            if (existingUser == null)
             {
                 await userInfos.AddUserAsync(userInfoResult.id, System.Guid.NewGuid().ToString().Substring(0, 14) + "1_a", "example@example.com", userInfoResult.displayName, extendedProperties);
             }
             else
             {
-                if (exsitUser.FullName == userInfoResult.displayName)
+                if (existingUser.FullName == userInfoResult.displayName)
                 {
                     var same = true;
                     foreach (var i in extendedProperties)
                     {
-                        if (i.Value?.ToString() != exsitUser.GetPropertyValue(i.Key))
+                        if (i.Value?.ToString() != existingUser.GetPropertyValue(i.Key))
                         {
                             same = false;
                         }
@@ -242,7 +242,7 @@ namespace Office365LoginCommand
                     }
                 }
 
-                await userInfos.UpdateUserAsync(userInfoResult.id, exsitUser.Email, userInfoResult.displayName, extendedProperties);
+                await userInfos.UpdateUserAsync(userInfoResult.id, existingUser.Email, userInfoResult.displayName, extendedProperties);
             }
         }
 
