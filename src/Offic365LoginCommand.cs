@@ -160,7 +160,7 @@ namespace Office365LoginCommand
             var authorization = "Authorization:" + getResult.access_token;
             var url = (System.Environment.GetEnvironmentVariable("OFFICE365_GRAPH_URL") ?? "https://graph.microsoft.com") + "/v1.0/me";
 
-            var userInfoResult = Offic365LoginHelper.Reqest<UserInfoResult>(url, null, false, authorization);
+            var userInfoResult = Offic365LoginHelper.Request<UserInfoResult>(url, null, false, authorization);
             if (userInfoResult.error != null)
             {
                 return CreateErrorExecuteResult(userInfoResult);

@@ -95,7 +95,7 @@ namespace Office365LoginCommand
                 $"&redirect_uri={redirectUrl}&response_mode=query&state={state}&scope=User.Read";
         }
 
-        public static T Reqest<T>(string url, object param, bool post = true, string header = null,
+        public static T Request<T>(string url, object param, bool post = true, string header = null,
             string contentType = "application/json; charset=utf-8") where T: Result
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
@@ -152,9 +152,9 @@ namespace Office365LoginCommand
             }
         }
 
-        internal static void CacheOffice365UserToken(ICacheService cacheService, string guid, CacheInfo userInfoResult)
+        internal static void CacheOffice365UserToken(ICacheService cacheService, string guid, CacheInfo cacheInfo)
         {
-            cacheService.Add(guid, userInfoResult, TimeSpan.FromMinutes(20));
+            cacheService.Add(guid, cacheInfo, TimeSpan.FromMinutes(20));
         }
 
         internal static CacheInfo GetUserFromOffice365UserToken(ICacheService cacheService, string guid)
